@@ -33,8 +33,8 @@ namespace HwKey
                         return false;
                     }
 
-                    string parentDir = Path.GetDirectoryName(Path.GetFullPath(parentPath));
-                    string ownDir = Path.TrimEndingDirectorySeparator(Path.GetFullPath(AppContext.BaseDirectory));
+                    string parentDir = Path.GetDirectoryName(parentPath);
+                    string ownDir = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
 
                     // Windows paths are case-insensitive
                     return string.Equals(parentDir, ownDir, StringComparison.OrdinalIgnoreCase);

@@ -87,7 +87,6 @@ public class SidecarTests : IDisposable
     [Fact]
     public void UpdateGivesABlobOfTheNewPdk()
     {
-        Setup(Pdk);
         string newPdk = Convert.ToBase64String(new byte[] { 9, 8, 7, 6, 5 });
         var updated = Run(Cmd("update", newPdk));
         Assert.True(updated.Success, updated.Error);
