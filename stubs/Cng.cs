@@ -1,6 +1,7 @@
 // Stand-in for the TPM key store (CNG with the Microsoft Platform Crypto Provider), used off Windows only.
 // Not a TPM: each key is an RSA 2048-bit key kept in a file named after it, in the folder that the
 // environment variable TPM_STANDIN_DIR names (unset: a folder under the user's local application data).
+// A key's UI policy is taken, but the prompt that Windows shows before the key is used is not rebuilt.
 using System.IO;
 
 namespace System.Security.Cryptography
@@ -37,6 +38,7 @@ namespace System.Security.Cryptography
         public CngProvider Provider { get; set; }
         public CngKeyUsages KeyUsage { get; set; }
         public CngExportPolicies ExportPolicy { get; set; }
+        public CngUIPolicy UIPolicy { get; set; }
     }
 
     public sealed class CngKey : IDisposable

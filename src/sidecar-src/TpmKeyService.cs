@@ -15,7 +15,7 @@ namespace HwKey
     /// 3. Clean semantic naming: Public_Capsule (encrypted), Shadow_Key (plaintext in RAM)
     /// 
     /// Security Flow:
-    /// - Setup: RSA encrypt PDK with TPM-backed key (no UI needed)
+    /// - Setup: RSA encrypt PDK with TPM-backed key (no Windows Hello UI needed)
     /// - Unlock: UserConsentVerificationResult triggers Windows Hello popup,
     ///   then RSA decrypt PDK inside TEE and return Shadow_Key
     /// </summary>
@@ -150,7 +150,8 @@ namespace HwKey
                 {
                     Provider = _provider,
                     KeyUsage = CngKeyUsages.AllUsages,
-                    ExportPolicy = CngExportPolicies.None  // CRITICAL: Private key cannot be exported from TPM
+                    ExportPolicy = CngExportPolicies.None,  // CRITICAL: Private key cannot be exported from TPM
+                    UIPolicy = new CngUIPolicy(CngUIProtectionLevels.ProtectKey)  // Consent is bound to the key, not only to this app
                 };
 
                 _key = CngKey.Create(CngAlgorithm.Rsa, KEY_NAME, keyParams);
@@ -163,7 +164,7 @@ namespace HwKey
         /// Flow:
         /// 1. PDK is encrypted using RSA public key
         /// 2. Encrypted blob is returned (stored in DB as Public_Capsule)
-        /// 3. No UI needed for setup - the "logic gate" happens during unlock
+        /// 3. No Windows Hello UI needed for setup - the "logic gate" happens during unlock
         /// </summary>
         public string EncryptPdk(string base64Pdk)
         {
