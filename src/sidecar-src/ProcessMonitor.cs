@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace HwKey
 {
     /// <summary>
-    /// Process lifetime monitoring (P0-RA-002)
+    /// Process lifetime monitoring
     /// Monitors parent process to ensure keys are only released during active process lifetime.
     /// </summary>
     public static class ProcessMonitor

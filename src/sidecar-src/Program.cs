@@ -19,7 +19,7 @@ namespace HwKey
                 return 1;
             }
 
-            // Capture parent PID at startup (P0-RA-002)
+            // Capture parent PID at startup
             int parentPid = ProcessMonitor.GetParentProcessId();
             
             // Fail-closed: exit immediately if parent PID cannot be determined
@@ -144,7 +144,7 @@ namespace HwKey
 
             try
             {
-                // P0-RA-002: Validate parent process is still alive
+                // Validate parent process is still alive
                 int currentParentPid = ProcessMonitor.GetParentProcessId();
                 if (!ProcessMonitor.IsParentAlive(currentParentPid))
                 {
@@ -177,7 +177,7 @@ namespace HwKey
 
             try
             {
-                // P0-RA-002: Validate parent process is still alive
+                // Validate parent process is still alive
                 int currentParentPid = ProcessMonitor.GetParentProcessId();
                 if (!ProcessMonitor.IsParentAlive(currentParentPid))
                 {
@@ -188,7 +188,7 @@ namespace HwKey
 
                 string base64Pdk = tpmService.DecryptPdk(command.Data, command.Reason);
                 
-                // P0-RA-002: Double-check parent is still alive before returning Shadow_Key
+                // Double-check parent is still alive before returning Shadow_Key
                 int finalParentPid = ProcessMonitor.GetParentProcessId();
                 if (finalParentPid < 0 || !ProcessMonitor.IsParentAlive(finalParentPid))
                 {
@@ -219,7 +219,7 @@ namespace HwKey
 
             try
             {
-                // P0-RA-002: Validate parent process is still alive
+                // Validate parent process is still alive
                 int currentParentPid = ProcessMonitor.GetParentProcessId();
                 if (!ProcessMonitor.IsParentAlive(currentParentPid))
                 {
@@ -281,7 +281,7 @@ namespace HwKey
         {
             try
             {
-                // P0-RA-002: Validate parent process is still alive
+                // Validate parent process is still alive
                 int currentParentPid = ProcessMonitor.GetParentProcessId();
                 if (!ProcessMonitor.IsParentAlive(currentParentPid))
                 {

@@ -4,7 +4,7 @@ namespace HwKey
 {
     /// <summary>
     /// Helper class for secure memory handling
-    /// Ensures sensitive data is properly zeroed after use (P0-RA-001)
+    /// Ensures sensitive data is properly zeroed after use
     /// </summary>
     public static class SecureMemory
     {

@@ -191,7 +191,7 @@ namespace HwKey
             }
             finally
             {
-                // CRITICAL: Zero PDK in memory immediately (P0-RA-001)
+                // CRITICAL: Zero PDK in memory immediately
                 if (pdkBytes != null)
                 {
                     SecureMemory.Zero(pdkBytes);
@@ -260,7 +260,7 @@ namespace HwKey
             }
             finally
             {
-                // CRITICAL: Zero Shadow_Key in memory immediately (P0-RA-001)
+                // CRITICAL: Zero Shadow_Key in memory immediately
                 if (pdkBytes != null)
                 {
                     SecureMemory.Zero(pdkBytes);
