@@ -31,9 +31,9 @@ namespace HwKey
             // Use Microsoft Platform Crypto Provider for TPM-backed key storage
             _provider = CngProvider.MicrosoftPlatformCryptoProvider;
             
-            Console.Error.WriteLine($"INFO: Using TPM + Logic Gate architecture");
+            Console.Error.WriteLine("INFO: Using TPM + Logic Gate architecture");
             Console.Error.WriteLine($"INFO: Provider: {_provider.Provider} (TPM-backed)");
-            Console.Error.WriteLine($"INFO: Access Control: UserConsentVerifier (Windows Hello UI)");
+            Console.Error.WriteLine("INFO: Access Control: UserConsentVerifier (Windows Hello UI)");
         }
 
         /// <summary>
@@ -130,7 +130,7 @@ namespace HwKey
                     // Verify it's still valid
                     try
                     {
-                        var algorithm = _key.Algorithm;
+                        _ = _key.Algorithm;
                         return _key;
                     }
                     catch (ObjectDisposedException)
@@ -208,7 +208,7 @@ namespace HwKey
         /// 3. Private key never leaves TPM - decryption happens inside TEE
         /// 4. Returns base64 PDK (Shadow_Key) - only in RAM, never persisted
         /// </summary>
-        public string DecryptPdk(string base64EncryptedBlob, string? reason = null)
+        public string DecryptPdk(string base64EncryptedBlob, string reason = null)
         {
             if (_disposed)
                 throw new ObjectDisposedException(nameof(TpmKeyService));
@@ -291,7 +291,7 @@ namespace HwKey
                     try
                     {
                         // Check if key is still valid before deleting
-                        var algorithm = _key.Algorithm;
+                        _ = _key.Algorithm;
                         _key.Dispose();
                     }
                     catch (ObjectDisposedException)
