@@ -54,7 +54,3 @@ namespace Windows.Security.Credentials.UI
         }
     }
 }
-
-namespace Windows.Storage.Streams
-{
-}

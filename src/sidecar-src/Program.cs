@@ -1,7 +1,5 @@
 using System;
-using System.Linq;
 using System.Text.Json;
-using System.Text.Encodings.Web;
 
 namespace HwKey
 {

@@ -2,7 +2,6 @@ using System;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Windows.Security.Credentials.UI;
-using Windows.Storage.Streams;
 
 namespace HwKey
 {
